@@ -370,20 +370,20 @@ public static class ReportBuilder
         {
             foreach (Penalty penalty in tsLists[cat])
             {
-                tsLists[(int)ETimeSinks.OverallIssues].Add(penalty);
+                tsLists[(int)ETimeSinks.All].Add(penalty);
             }
 
             if (cat < (int)ETimeSinks.L2 || cat > (int)ETimeSinks.EratI)
             {
                 foreach (Penalty penalty in tsLists[cat])
                 {
-                    tsLists[(int)ETimeSinks.OverallNonCache].Add(penalty);
+                    tsLists[(int)ETimeSinks.AllExceptCachePenalties].Add(penalty);
                 }
             }
             tsLists[cat].Sort();
         }
-        tsLists[(int)ETimeSinks.OverallIssues].Sort();
-        tsLists[(int)ETimeSinks.OverallNonCache].Sort();
+        tsLists[(int)ETimeSinks.All].Sort();
+        tsLists[(int)ETimeSinks.AllExceptCachePenalties].Sort();
 
         IList<Penalty>[] retVal = new IList<Penalty>[19]; 
         for (int i = 0; i < 19; i++)
@@ -524,7 +524,7 @@ public static class ReportBuilder
         sb.AppendLine("");
         sb.AppendLine("");
 
-        uint totalMemoryAccesses = statistics._InstructionsRead - statistics._MemoryAccessCounts[(int)MemoryAccessCategory.Unknown];
+        uint totalMemoryAccesses = statistics._InstructionsRead - statistics._MemoryAccessCounts[(int)MemoryAccessCategory.None];
         sb.AppendFormat("{0:d} memory accesses\r\n", totalMemoryAccesses);
         sb.AppendFormat("{0,10:d} unique byte addresses referenced\r\n", memory.GetDataCacheUsage(false).BytesUsed);
         sb.AppendFormat("{0,10:d} unique data addresses referenced\r\n", memory.DataAddressesReferenced.Count);
@@ -1021,7 +1021,7 @@ public static class ReportBuilder
             {
                 suffixString = ",";
             }
-            if (instruction._MemAccess._Category != MemoryAccessCategory.Unknown && (optionFlags & DisassemblyOptions.LastEA) != 0)
+            if (instruction._MemAccess._Category != MemoryAccessCategory.None && (optionFlags & DisassemblyOptions.LastEA) != 0)
             {
                 disassembly += String.Format(CultureInfo.CurrentCulture, 
                     "{0:s} last EA={1:x8}", suffixString, instruction._MemAccess._Address);
@@ -1250,7 +1250,7 @@ public static class ReportBuilder
             {
                 attributes += "store ";
             }
-            else if (instruction.MemoryAccess.Category != MemoryAccessCategory.Unknown)
+            else if (instruction.MemoryAccess.Category != MemoryAccessCategory.None)
             {
                 attributes += "cache-control ";
             }
