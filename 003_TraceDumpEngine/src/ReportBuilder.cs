@@ -355,7 +355,7 @@ public static class ReportBuilder
                         c, instruction._Address, instruction._MispredictCount);
 
                     newPenalty._ExtraText = String.Format(CultureInfo.CurrentCulture,
-                        "\tConditional branch mispredict, {0:f1}% of the time", instruction._MispredictCount * 100.0 / instruction._ExecutionCount);
+                        "\tConditional branch mispredict, {0:f1}% of the time\r\n", instruction._MispredictCount * 100.0 / instruction._ExecutionCount);
 
                     tsLists[(int)ETimeSinks.mispredict].Add(newPenalty);  
                 }

@@ -46,16 +46,12 @@ namespace TraceDumpEngine
         [System.Runtime.InteropServices.DllImport("xbdm.dll", EntryPoint = "#2")]
         static extern private int DmBinaryDecompress(IntPtr bufferIn, Int32 sizeIn, IntPtr bufferOut, Int32 sizeOut);
 
-        internal static int BinaryDecompress(byte[] src, int srcSize, byte[] dest, int destSize)
+        internal static unsafe int BinaryDecompress(byte[] src, int srcSize, byte[] dest, int destSize)
         {
-            int ret = 0;
-
-            if (srcSize > 0 && destSize > 0)
+            fixed (byte* srcPtr = src, destPtr = dest)
             {
-                dest[0] = src[0];
+                return DmBinaryDecompress((IntPtr)srcPtr, srcSize, (IntPtr)destPtr, destSize);
             }
-
-            return ret;
         }
     }
 }

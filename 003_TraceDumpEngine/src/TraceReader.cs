@@ -448,7 +448,7 @@ Justification = "Ignore.")]
 
         private void InternalOpenTrace(Stream stream, string traceFilename, bool openSymbols, bool owned, int instructionsToSkip)
         {
-            if (IntPtr.Size != 4)
+            if (IntPtr.Size != 4 && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 throw new System.Exception("TraceDumpEngine must be run in x86 mode. Set the platform target for your executable to x86.");
             }
@@ -637,8 +637,7 @@ Justification = "Ignore.")]
             string parentPath = "";
             if (_traceFilename != null)
             {
-                int lastSlash = _traceFilename.LastIndexOf('\\');
-                parentPath = _traceFilename;
+                int lastSlash = _traceFilename.LastIndexOfAny(new char[] { '\\', '/' });
                 if (lastSlash >= 0)
                 {
                     parentPath = _traceFilename.Substring(0, lastSlash);
