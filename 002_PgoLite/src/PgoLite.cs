@@ -168,7 +168,7 @@ namespace PgoLite
         catch (COMException)
         {
           // Couldn't load pdb path in trace, try the trace's folder
-          string pathToTrace = traceName.Substring(0, traceName.LastIndexOf('\\') + 1);
+          string pathToTrace = traceName.Substring(0, traceName.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
           int pdbNameStart = pdbName.LastIndexOf('\\') + 1;
           string justPdbName = pdbName.Substring(pdbNameStart, pdbName.Length - pdbNameStart);
