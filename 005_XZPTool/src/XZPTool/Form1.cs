@@ -804,10 +804,8 @@ namespace XZPTool {
         }
 
         /// <summary>
-        /// Works like XzpAddFile but copies a whole folder tree under the package root. The target
-        /// name is taken with GetFileNameWithoutExtension, so a source folder named icons.old lands
-        /// as icons. An existing folder of that name is merged, and CopyAll overwrites files with
-        /// the same names.
+        /// Works like XzpAddFile but copies a whole folder tree under the package root. An existing
+        /// folder of that name is merged, and CopyAll overwrites files with the same names.
         /// </summary>
         private void XzpAddFolder() {
             try {
@@ -823,7 +821,7 @@ namespace XZPTool {
                 UnpackDir = string.Format("{0}temp", Path.GetFullPath(FName));
                 //The folder to inject
                 var folderToAdd = getFolder.SelectedPath;
-                var folderToAddName = string.Format("{0}\\{1}", UnpackDir, Path.GetFileNameWithoutExtension(folderToAdd));
+                var folderToAddName = string.Format("{0}\\{1}", UnpackDir, Path.GetFileName(folderToAdd));
                 var folderToAddInfo = new DirectoryInfo(folderToAddName);
                 var folderAddInfo = new DirectoryInfo(folderToAdd);
                 //Build the xzp
@@ -1105,6 +1103,7 @@ namespace XZPTool {
 
                 var verTest = SwapInt32(br.ReadInt32());
                 br.Close();
+                FVer = verTest;
 
                 if (verTest == 1) {
                     MessageBox.Show("This function is for V3 XZP files.");
