@@ -139,10 +139,9 @@ static Symbol *find_symbol(uint32_t address, Module **owner)
     return best;
 }
 
-static Line *find_line(uint32_t address)
+/* The nearest line record at or below the address inside symbol s of module m. */
+static Line *find_line(uint32_t address, Module *m, Symbol *s)
 {
-    Module *m = NULL;
-    Symbol *s = find_symbol(address, &m);
     Line *best = NULL;
     if (s == NULL) return NULL;
     for (int i = 0; i < m->nlines; i++) {
@@ -179,7 +178,7 @@ int DescribeAddress(uint32_t address, int category, uint32_t *symbolAddress, cha
         if (category == 2) {
             snprintf(text, sizeof(text), "%s", s->name);
         } else {
-            Line *l = find_line(address);
+            Line *l = find_line(address, m, s);
             if (l != NULL)
                 snprintf(text, sizeof(text), "%s+0x%x %s(%d)\r\n", s->name, address - s->start, l->path, l->line);
             else
@@ -192,7 +191,9 @@ int DescribeAddress(uint32_t address, int category, uint32_t *symbolAddress, cha
 
 int MapAddress(uint32_t address, char *output, int outSize, int *line)
 {
-    Line *l = find_line(address);
+    Module *m = NULL;
+    Symbol *s = find_symbol(address, &m);
+    Line *l = find_line(address, m, s);
     copy_out(output, outSize, l != NULL ? l->path : "");
     if (l == NULL) return 0;
     *line = l->line;
