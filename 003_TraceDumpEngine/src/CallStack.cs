@@ -81,7 +81,7 @@ namespace TraceDumpEngine
         public override bool Equals(object obj) 
         {
             // Goes through the == operator, so the null and same-instance cases are handled there.
-            return this == (CallStack)obj;
+            return this == (obj as CallStack);
         }
 
         /* IMPORTANT

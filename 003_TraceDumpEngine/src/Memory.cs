@@ -46,8 +46,8 @@ namespace TraceDumpEngine
             switch (featureId)
             {
                 case Features.CacheLineUsage:
-                    _dLines = null;
-                    _iLines = null;
+                    _dLines.Clear();
+                    _iLines.Clear();
                     break;
             }
         }

@@ -57,7 +57,7 @@ public static class ReportBuilder
             return MemoryAccessDataType.Integer;
         }
 
-        return MemoryAccessDataType.Unknown;
+        return MemoryAccessDataType.Integer;
     }
 
 

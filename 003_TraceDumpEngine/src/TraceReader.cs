@@ -223,7 +223,7 @@ namespace TraceDumpEngine
         #endregion // IDispoable Members
         protected virtual void Dispose(bool disposing)
 	    {
-            if (disposing)
+            if (disposing && _InstructionCracker != null)
 		    {
                 _InstructionCracker.Close();
             }
@@ -465,6 +465,10 @@ Justification = "Ignore.")]
                 uint MMAP = MAKEFOURCC_BE((byte)'M', (byte)'M', (byte)'A', (byte)'P');
                 uint MODL = MAKEFOURCC_BE((byte)'M', (byte)'O', (byte)'D', (byte)'L');
 
+                if (_InstructionCracker != null)
+                {
+                    _InstructionCracker.Close();
+                }
                 _InstructionCracker = new InstructionCracker(stream, owned);
 
                 firstWord = 0;
@@ -625,9 +629,12 @@ Justification = "Ignore.")]
                 // And reset working data...
                 _InstructionCracker.ReadInstructionResetCounts();
             }
-            catch (BadTraceException)
+            catch (Exception)
             {
-                _InstructionCracker.Close();
+                if (_InstructionCracker != null)
+                {
+                    _InstructionCracker.Close();
+                }
                 throw;
             }
         }

@@ -7,10 +7,12 @@ namespace Tests.TraceDumpEngine
     public class TraceDumpEngineTests
     {
         // Feeds every instruction to a Memory as the library's callers do.
-        static TraceReader Read(string path, out Memory memory)
+        static TraceReader Read(string path, out Memory memory, params Memory.Features[] disabled)
         {
             var reader = new TraceReader(path, true);
             memory = new Memory(reader.ProtectionFlags);
+            foreach (Memory.Features feature in disabled)
+                memory.DisableFeature(feature);
             for (Instruction i; (i = reader.ReadInstruction()) != null; )
             {
                 memory.AddCodeMemoryAccess(i);
@@ -43,6 +45,18 @@ namespace Tests.TraceDumpEngine
             Assert.Contains("         2 function calls taken\n", report);
             Assert.Contains("8 memory accesses\n        12 unique byte addresses referenced\n         3 unique data addresses referenced\n", report);
             Assert.Contains("             3 (11.54%) conditional branch instructions, 0.00% mispredicted (0 total)\n", report);
+        }
+
+        [Fact]
+        public void ReportsRunWithCacheLineUsageDisabled()
+        {
+            Memory memory;
+            TraceReader reader = Read(Sample.Write(), out memory, Memory.Features.CacheLineUsage);
+            string report = ReportBuilder.StandardReportString(reader, memory).Replace("\r\n", "\n");
+            Assert.Contains("26 total instructions executed\n        16 unique instructions, from 0x82000000 to 0x82000084\n         0 unique instruction cache lines referenced\n", report);
+            Assert.Contains("8 memory accesses\n         0 unique byte addresses referenced\n", report);
+            Assert.Contains("Uncached write at inst 82000010", ReportBuilder.TopIssuesReportString(reader, memory));
+            Assert.DoesNotContain("82008000:", ReportBuilder.MemAccessMapReportString(reader, memory));
         }
 
         [Fact]
@@ -153,6 +167,12 @@ namespace Tests.TraceDumpEngine
             File.WriteAllBytes(Path.Combine(dir, "d"), longModl);
             Assert.False(new TraceReader().OpenTrace(Path.Combine(dir, "d")));
             Assert.True(new TraceReader().OpenTrace(Sample.Write()));
+            File.WriteAllBytes(Path.Combine(dir, "e"), new byte[] { (byte)'T', (byte)'R', (byte)'A', (byte)'D', 1 });
+            Assert.False(new TraceReader().OpenTrace(Path.Combine(dir, "e")));
+            File.Open(Path.Combine(dir, "e"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            var unopened = new TraceReader();
+            Assert.False(unopened.OpenTrace(Path.Combine(dir, "missing")));
+            unopened.Dispose();
         }
     }
 }
