@@ -144,6 +144,33 @@ namespace Tests.XZPTool
         }
 
         [Fact]
+        public void AnEntryThatCannotBeWrittenFailsTheTestAndLeavesThePackageUnchanged()
+        {
+            string package = Build("Version3ToolStripMenuItemClick", Path("p.xzp"));
+            Open(package);
+            byte[] before = File.ReadAllBytes(package);
+            Directory.CreateDirectory(Path("p.xzptemp", "a.txt"));   // a.txt cannot be extracted over a folder
+            Assert.StartsWith("-- Testing: " + package + " fails.", Assert.Single(Click("ToolStripTestClick")));
+            File.WriteAllText(Path("new.txt"), "added");
+            Assert.DoesNotContain("The selected file was added to the XZP", Assert.Single(Click("ToolStripInjectClick", Path("new.txt"))));
+            Assert.Equal(before, File.ReadAllBytes(package));
+        }
+
+        [Fact]
+        public void OpeningAListedFileShorterThanAHeaderWordIsRefused()
+        {
+            File.WriteAllBytes(Path("short.xzp"), new byte[] { 0x58, 0x55 });
+            _form.Show();
+            _form.ComboDrive = _dir;   // listed as under a drive root, whose node is labelled with its path
+            typeof(Form1).GetMethod("TreeView1NodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, new object[] { null,
+                new TreeNodeMouseClickEventArgs(new TreeNode(_dir) { Tag = new DirectoryInfo(_dir) }, MouseButtons.Left, 1, 0, 0) });
+            var list = Field<ListView>("ListView");
+            list.FocusedItem = list.Items.Cast<ListViewItem>().Single(i => i.Text == "short.xzp");
+            Assert.Equal(new[] { "Unable to open.. Make sure you selected a valid XZP and that you have access to it." }, Click("OpenToolStripMenuItem1Click"));
+            File.Open(Path("short.xzp"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        }
+
+        [Fact]
         public void CopiesDeletesAndCloses()
         {
             string package = Build("Version3ToolStripMenuItemClick", Path("p.xzp"));

@@ -297,8 +297,12 @@ namespace XZPTool {
                 var files = (string[])e.Data.GetData(DataFormats.FileDrop, false);
                 foreach (var item in files) {
                     var br = new BinaryReader(File.Open(item, FileMode.Open, FileAccess.Read));
-                    var magic = SwapInt32(br.ReadInt32());
-                    br.Close();
+                    int magic;
+                    try {
+                        magic = SwapInt32(br.ReadInt32());
+                    } finally {
+                        br.Close();
+                    }
                     if (magic == 1481984346) {//Test for file type of Xuiz and open if success
                         FName = item; //open after drag and drop of file
                         InfoTab.SelectedTab = xzpTabPage;
@@ -368,8 +372,12 @@ namespace XZPTool {
                 // Only the first four bytes are read to test the magic before the file is accepted
                 // as the open package.
                 var br = new BinaryReader(File.Open(p, FileMode.Open, FileAccess.Read));
-                var magic = SwapInt32(br.ReadInt32());
-                br.Close();
+                int magic;
+                try {
+                    magic = SwapInt32(br.ReadInt32());
+                } finally {
+                    br.Close();
+                }
                 if (magic == 1481984346) {//Test for file type of Xuiz and open if success
                     FName = p;
                     InfoTab.SelectedTab = xzpTabPage;
@@ -380,7 +388,7 @@ namespace XZPTool {
                 } else {
                     MessageBox.Show(Resources.Form1_OpenToolStripMenuItem1Click_The_file_selected_is_not_a_valid_XZP_file);
                 }
-            } catch (UnauthorizedAccessException) {
+            } catch (Exception exception) when (exception is UnauthorizedAccessException || exception is IOException) {
                 MessageBox.Show(Resources.Form1_OpenToolStripMenuItem1Click_Unable_to_open__Make_sure_you_selected_a_valid_XZP_and_that_you_have_access_to_it);
             }
         }
@@ -451,9 +459,12 @@ namespace XZPTool {
 
                 // The first four bytes are read as a little-endian int and then swapped, so the
                 // comparison is made against the magic in the file's big-endian order.
-                var magic = SwapInt32(br.ReadInt32());
-
-                br.Close();
+                int magic;
+                try {
+                    magic = SwapInt32(br.ReadInt32());
+                } finally {
+                    br.Close();
+                }
 
                 if (magic == 1481984346) { // Open the file
                     InfoTab.SelectedTab = xzpTabPage;
@@ -887,24 +898,20 @@ namespace XZPTool {
 
         /// <summary>
         /// Copies files first and then subfolders, depth first, overwriting existing files and
-        /// logging each copied file's name. An error shows a message and ends only the current
-        /// level; the calling level goes on with its next folder.
+        /// logging each copied file's name. An error ends the whole copy and reaches the caller,
+        /// which then does not rebuild the package.
         /// </summary>
         private void CopyAll(DirectoryInfo source, DirectoryInfo target) {
-            try {
-                if(!Directory.Exists(target.FullName)) {
-                    Directory.CreateDirectory(target.FullName);
-                }
-                foreach(var f in source.GetFiles()) {
-                    WriteLog(f.Name);
-                    f.CopyTo(Path.Combine(target.ToString(), f.Name), true);
-                }
-                foreach(var d in source.GetDirectories()) {
-                    var then = target.CreateSubdirectory(d.Name);
-                    CopyAll(d, then);
-                }
-            } catch(Exception exception) {
-                MessageBox.Show(exception.ToString());
+            if(!Directory.Exists(target.FullName)) {
+                Directory.CreateDirectory(target.FullName);
+            }
+            foreach(var f in source.GetFiles()) {
+                WriteLog(f.Name);
+                f.CopyTo(Path.Combine(target.ToString(), f.Name), true);
+            }
+            foreach(var d in source.GetDirectories()) {
+                var then = target.CreateSubdirectory(d.Name);
+                CopyAll(d, then);
             }
         }
 
@@ -1093,8 +1100,8 @@ namespace XZPTool {
         }
 
         /// <summary>
-        /// Version 1 files are refused before any extraction. ExtractRsrc shows its own per-entry
-        /// errors in message boxes, so only failures outside it reach this catch.
+        /// Version 1 files are refused before any extraction. An entry that ExtractRsrc fails to
+        /// extract reaches this catch too, and the test reports the file as corrupt.
         /// </summary>
         private void ToolStripTestClick(object sender, EventArgs e) {
             try {
@@ -1233,10 +1240,11 @@ namespace XZPTool {
                 bw.Write(buf); //write the buffer to file
                 bw.Close();
                 br.BaseStream.Seek(curpos, SeekOrigin.Begin); //return to original position for reading
-            } catch (Exception exception) {
-                // A failing entry shows a message, and the caller's loop goes on with the next
-                // entry.
-                MessageBox.Show(exception.ToString());
+            } catch (Exception) {
+                // A failing entry closes the reader and passes the error on, so the caller stops
+                // and shows it before anything is rebuilt or reported as done.
+                br.Close();
+                throw;
             }
         }
 
