@@ -57,9 +57,12 @@ namespace ConditionProxy
 			IConditionTest test = (IConditionTest)wasm.CreateInstance( qualifiedName );
 
 			float[] observable = (float[])param.Clone();
-			fixed ( float* ptr = observable )
+			if ( test != null )
 			{
-				test.ConditionTest( 1, ptr );
+				fixed ( float* ptr = observable )
+				{
+					test.ConditionTest( 1, ptr );
+				}
 			}
 
 			return (int)observable[ 0 ];
