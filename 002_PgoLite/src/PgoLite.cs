@@ -61,9 +61,9 @@ namespace PgoLite
         return;
       }
 
+      TextWriter output = Console.Out;
       try
       {
-        TextWriter output = Console.Out;
         if (outFilename != null)
         {
           output = new StreamWriter(outFilename);
@@ -115,6 +115,10 @@ namespace PgoLite
       catch (Exception e)
       {
         Console.Error.WriteLine("Error: {0}", e.ToString());
+        if (output != Console.Out)
+        {
+          output.Close();
+        }
       }
     }
 
