@@ -78,29 +78,29 @@ namespace TraceDumpEngine
         {
             ByteUsage key = ByteUsage.ReadSinceL1;
 	    wasDirty = false;
-            uint wastedSinceLastA;
+            uint wastedBytes;
             if(isL2)
             {
                 key = ByteUsage.ReadSinceL2 | ByteUsage.WrittenSinceL2;
-                wastedSinceLastA = (_bytesPerCacheLine - GetByteCountFromFlag(key));
+                wastedBytes = (_bytesPerCacheLine - GetByteCountFromFlag(key));
 		if(GetByteCountFromFlag(ByteUsage.WrittenSinceL2) > 0)
 				wasDirty = true;
-                _bandwidthWastedL2 += wastedSinceLastA;
+                _bandwidthWastedL2 += wastedBytes;
                 inL2 = false;
             }
             else
             {
-                wastedSinceLastA = (_bytesPerCacheLine - GetByteCountFromFlag(key));
-                _bandwidthWastedL1 += wastedSinceLastA;
+                wastedBytes = (_bytesPerCacheLine - GetByteCountFromFlag(key));
+                _bandwidthWastedL1 += wastedBytes;
                 inL1 = false;
             }
-            key = (ByteUsage)(~(byte)key);
+            key = ~key;
             for (int i = 0; i < _bytesPerCacheLine; i++)
             {
                 _byteMask[i] &= key;
             }
 
-            return (int)wastedSinceLastA;
+            return (int)wastedBytes;
         }
 
         internal void TouchBytes(uint index, uint count, MemoryAccessCategory accessCategory, Instruction instance)

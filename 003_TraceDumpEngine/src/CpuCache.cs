@@ -130,7 +130,7 @@ namespace TraceDumpEngine
                 }
             }
 
-            bool wasCacheMiss = (read && (found != _numWays));
+            bool wasReadHit = (read && (found != _numWays));
 
             if (accessCategory == MemoryAccessCategory.Flush)
             {
@@ -212,7 +212,7 @@ namespace TraceDumpEngine
                 _LRUTags[setNumber].TouchWay(found);
             }
 
-            return wasCacheMiss;
+            return wasReadHit;
         }
         #region ICpuCache Members
 

@@ -547,7 +547,7 @@ namespace TraceDumpEngine {
 				_Address += 4;
 				execution._MemAccess._Address = 0u;
 				execution._MemAccess._Size = cachedInstruction._MemAccess._Size;
-				switch ((TraceReadsRequired)cachedInstruction._TraceReadsRequired) {
+				switch (cachedInstruction._TraceReadsRequired) {
 					case TraceReadsRequired.InstructionAddress:
 						if (!ReadInstructionAddress()) return false;
 						break;

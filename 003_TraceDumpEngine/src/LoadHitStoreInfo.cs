@@ -32,7 +32,7 @@ namespace TraceDumpEngine
         internal UInt32 _AliasedCount;
 
         /// <summary>
-        /// Addresses in the instruction storgge that did the store part of the
+        /// Addresses in the instruction storage that did the store part of the
         /// load-hit-store.
         /// </summary>
         internal MapIarToCount _WriteAddresses;

@@ -416,8 +416,7 @@ namespace TraceDumpEngine
                     cacheLinesTouched++;
 
                     //update our total count of bytes touched in all cachelines
-                    uint addMe = lines[i].GetBytesTouchedCount();
-                    totalTouched += addMe;
+                    totalTouched += lines[i].GetBytesTouchedCount();
                 }
             }
 
@@ -551,27 +550,26 @@ namespace TraceDumpEngine
                         _LoadHitStoreCount++;
                         uint costIncludingAlias = 45 - instructionsExecutedBetween;
 
-                        LoadHitStoreInfo costep;
+                        LoadHitStoreInfo loadHitStore;
 
-                        if (!_LoadHitStores.TryGetValue(instructionAddress, out costep))
+                        if (!_LoadHitStores.TryGetValue(instructionAddress, out loadHitStore))
                         {
-                            costep = new LoadHitStoreInfo(costIncludingAlias);
-                            _LoadHitStores[instructionAddress] = costep;
+                            loadHitStore = new LoadHitStoreInfo(costIncludingAlias);
+                            _LoadHitStores[instructionAddress] = loadHitStore;
                         }
                         else
                         {
-                            costep._Count++;
-                            costep.Cost += costIncludingAlias;
+                            loadHitStore._Count++;
+                            loadHitStore.Cost += costIncludingAlias;
                         }
 
-                        uint dword2 = record.DataAddress;
-                        dword2 = dword2 & 0xFFFFFFFC;
-                        if (curDataAddress != dword2 ) {
-                            costep._AliasedCount++;
+                        uint writeAddress = record.DataAddress & 0xFFFFFFFC;
+                        if (curDataAddress != writeAddress ) {
+                            loadHitStore._AliasedCount++;
                         }
 
-                        costep.LastDataAddress = dataAddress;
-                        costep._WriteAddresses.AddReference(record.InstAddress);
+                        loadHitStore.LastDataAddress = dataAddress;
+                        loadHitStore._WriteAddresses.AddReference(record.InstAddress);
 
                         _Writes.Clear();
 
@@ -719,7 +717,7 @@ namespace TraceDumpEngine
                             }
                         }
 
-                        _LastWriteCombinedEndAddresses[_LastWriteCombinedEntry] = address + (uint)(dataSize);
+                        _LastWriteCombinedEndAddresses[_LastWriteCombinedEntry] = address + dataSize;
                     }
                     else
                     {

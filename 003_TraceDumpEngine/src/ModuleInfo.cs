@@ -49,18 +49,18 @@ namespace TraceDumpEngine
                 pdbInfo += string.Format("-{0:X4}", _GuidArray[1] & 0xFFFF);
                 pdbInfo += string.Format("-{0:X4}", (_GuidArray[1] >> 16) & 0xFFFF);
 
-                uint tmpTest = _GuidArray[2];
+                uint guidWord = _GuidArray[2];
 
-                TraceReader.ByteReverse(ref tmpTest);
+                TraceReader.ByteReverse(ref guidWord);
 
-                pdbInfo += string.Format("-{0:X4}", (tmpTest >> 16) & 0xFFFF);
-                pdbInfo += string.Format("-{0:X4}", tmpTest & 0xFFFF);
+                pdbInfo += string.Format("-{0:X4}", (guidWord >> 16) & 0xFFFF);
+                pdbInfo += string.Format("-{0:X4}", guidWord & 0xFFFF);
 
-                tmpTest = _GuidArray[3];
+                guidWord = _GuidArray[3];
 
-                TraceReader.ByteReverse(ref tmpTest);
+                TraceReader.ByteReverse(ref guidWord);
 
-                pdbInfo += string.Format("{0:X8}", tmpTest);
+                pdbInfo += string.Format("{0:X8}", guidWord);
                 pdbInfo = pdbInfo + "}" + string.Format(", {0:d}", _PdbAge);
 
                 return pdbInfo;

@@ -93,10 +93,10 @@ public static class ReportBuilder
 
             Instruction loadInstruction = traceReader.GetInstruction(iar);
 
-            int count0 = 0;
-            int count1 = 0;
-            uint w = loadHitStoreInfo._WriteAddresses.GetTopIar(out count0, out count1);
-            Instruction storeInstruction = traceReader.GetInstruction(w);
+            int highestCount;
+            int total;
+            uint topWriteIar = loadHitStoreInfo._WriteAddresses.GetTopIar(out highestCount, out total);
+            Instruction storeInstruction = traceReader.GetInstruction(topWriteIar);
 
             MemoryAccessDataType loadType = GetMemoryDataType(loadInstruction);
             MemoryAccessDataType storeType = GetMemoryDataType(storeInstruction);
@@ -1464,8 +1464,7 @@ public static class ReportBuilder
                 lastCacheProtections = MemoryProtections.PAGE_NOCACHE | MemoryProtections.PAGE_WRITECOMBINE;
             }
 
-            MemoryProtections cp = (MemoryProtections)0;
-            cp = memory.GetCacheableFlags(pageAddress);
+            MemoryProtections cp = memory.GetCacheableFlags(pageAddress);
             if (lastCacheProtections != cp)
             {
                 lastCacheProtections = cp;

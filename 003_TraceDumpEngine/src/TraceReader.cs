@@ -821,9 +821,7 @@ Justification = "Ignore.")]
         {
             Instruction instruction;
             uint dataAddress, dataSize;
-            bool finito = !InternalPeekInstruction(out instruction, out dataAddress, out dataSize);
-
-            return finito;
+            return !InternalPeekInstruction(out instruction, out dataAddress, out dataSize);
         }
 
         public Instruction PeekInstruction()
