@@ -39,10 +39,10 @@ namespace XSimFileDumper {
         }
 
         private void ReadHeader(BinaryReader file) {
-            uint headeSig   = FixEndianDword(file.ReadUInt32());
+            uint headerSig   = FixEndianDword(file.ReadUInt32());
             uint headerVer  = FixEndianDword(file.ReadUInt32());
             uint headerTime = FixEndianDword(file.ReadUInt32());
-            if (headeSig != 0x00524358)
+            if (headerSig != 0x00524358)
                 throw new ApplicationException(m_resMgr.GetString("InvalidFile"));
             if (headerVer != 0x00030000)
                 throw new ApplicationException(m_resMgr.GetString("InvalidVersion"));
@@ -203,16 +203,12 @@ namespace XSimFileDumper {
         }
 
         private UInt32 FixEndianDword(UInt32 val) {
-            UInt32 retVal = 0;
-            retVal = ((val & 0xff) << 24) | ((val >> 8 & 0xff) << 16) | 
+            return ((val & 0xff) << 24) | ((val >> 8 & 0xff) << 16) | 
                 ((val >> 16 & 0xff) << 8) | ((val >> 24 & 0xff));
-            return retVal;
         }
 
         private UInt16 FixEndianWord(UInt16 val) {
-            UInt32 retVal = 0;
-            retVal = (((uint)val & 0xff) << 8) | ((uint)val >> 8 & 0xff);
-            return (UInt16)retVal;
+            return (UInt16)(((val & 0xff) << 8) | (val >> 8 & 0xff));
         }
     }
 }
