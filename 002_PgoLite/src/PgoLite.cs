@@ -192,7 +192,7 @@ namespace PgoLite
 
         IDiaSession session = null;
         diaSource.openSession(out session);
-        session.loadAddress = (ulong)srcModuleInfo.LoadAddress;
+        session.loadAddress = srcModuleInfo.LoadAddress;
 
         while (!trace.IsEOF())
         {
@@ -234,17 +234,17 @@ namespace PgoLite
                 IDiaSymbol srcFunc = GetSymbol(session, inst.Address);
                 if (srcFunc != null)
                 {
-                  IDictionary<string, uint> var;
-                  functionCalls.TryGetValue(srcFunc.name, out var);
-                  if (var == null)
+                  IDictionary<string, uint> callees;
+                  functionCalls.TryGetValue(srcFunc.name, out callees);
+                  if (callees == null)
                   {
-                    var = new Dictionary<string, uint>();
-                    functionCalls[srcFunc.name] = var;
+                    callees = new Dictionary<string, uint>();
+                    functionCalls[srcFunc.name] = callees;
                   }
 
-                  uint iValue;
-                  var.TryGetValue(symbolName, out iValue);
-                  var[symbolName] = iValue + 1;
+                  uint callCount;
+                  callees.TryGetValue(symbolName, out callCount);
+                  callees[symbolName] = callCount + 1;
                 }
               }
               else
