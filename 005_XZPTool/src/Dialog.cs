@@ -21,12 +21,12 @@ public class Dialog
 
 	public static string BrowseFolder(string desc)
 	{
-		FolderBrowserDialog ofg = new FolderBrowserDialog();
-		ofg.ShowNewFolderButton = false;
-		ofg.Description = desc;
-		if (ofg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+		FolderBrowserDialog browse = new FolderBrowserDialog();
+		browse.ShowNewFolderButton = false;
+		browse.Description = desc;
+		if (browse.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 		{
-			return ofg.SelectedPath;
+			return browse.SelectedPath;
 		}
 		return string.Empty;
 	}

@@ -1332,16 +1332,14 @@ namespace XZPTool {
                 // The length byte counts characters, not bytes, and ExtractRsrc doubles it for
                 // version 1.
                 bw.Write((byte)(fNameLess.Length));
-                var ENU = Encoding.UTF32;
-                var EU = Encoding.Unicode;
                 // Turns each character into a zero char followed by itself. UTF-32 gives four
                 // little-endian bytes per character, and reading those bytes as UTF-16 yields the
                 // character and then a zero char. For ab that gives a\0b\0; dropping the last char
                 // leaves a\0b, and inserting a leading zero gives \0a\0b. Writing these chars one
                 // at a time through the writer's default UTF-8 encoding puts out bytes 00 61 00 62
                 // for such ASCII names.
-                var byteData = ENU.GetBytes(fNameLess);
-                fNameLess = EU.GetString(byteData);
+                var byteData = Encoding.UTF32.GetBytes(fNameLess);
+                fNameLess = Encoding.Unicode.GetString(byteData);
                 fNameLess = fNameLess.Remove(fNameLess.Length - 1, 1);
                 fNameLess = fNameLess.Insert(0, "\0");
                 var chars = fNameLess.ToCharArray();
