@@ -51,7 +51,7 @@ namespace ConditionProxy
 
 		public unsafe int InvokeConditionTest( string assembly, string type, float[] param )
 		{
-			string qualifiedName = "WarningEngine" + "." + type;
+			string qualifiedName = "WarningEngine." + type;
 
 			Assembly wasm = Assembly.LoadFrom( assembly );
 			IConditionTest test = (IConditionTest)wasm.CreateInstance( qualifiedName );
