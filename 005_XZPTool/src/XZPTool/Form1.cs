@@ -137,8 +137,7 @@ namespace XZPTool {
         /// </summary>
         private string CheckParent(TreeNode child) {
             if (child.Parent != null) {
-                var treeNode = child.Parent;
-                _uplevel = CheckParent(treeNode) + "\\" + child.Text;
+                _uplevel = CheckParent(child.Parent) + "\\" + child.Text;
             } else {
                 _uplevel = child.Text;
             }
@@ -172,8 +171,7 @@ namespace XZPTool {
             // time to load. Each node's Tag holds its DirectoryInfo, which the click handler lists
             // later.
             foreach (var subDir in subDirs) {
-                TreeNode aNode;
-                aNode = new TreeNode(subDir.Name, 0, 0);
+                var aNode = new TreeNode(subDir.Name, 0, 0);
                 aNode.Tag = subDir;
                 aNode.ImageKey = Resources.Form1_GetDirectories_folder;
                 try {
@@ -193,11 +191,9 @@ namespace XZPTool {
             var dir = new DirectoryInfo(ComboDrive);
             // A root that does not exist leaves the tree empty instead of throwing.
             if (dir.Exists) {
-                TreeNode root;
-                var node = new TreeNode(dir.Name) {
+                var root = new TreeNode(dir.Name) {
                     Tag = dir
                 };
-                root = node;
                 GetDirectories(dir.GetDirectories(), root);
                 TreeView.Nodes.Add(root);
             }
@@ -254,8 +250,7 @@ namespace XZPTool {
             var info = (DirectoryInfo) tn.Tag;
             foreach (var d in info.GetDirectories()) {
                 var lvi = new ListViewItem(d.Name, 0);
-                ListViewItem.ListViewSubItem[] sub;
-                sub = new[]{
+                var sub = new[]{
                     new ListViewItem.ListViewSubItem(lvi, "Directory"),
                     new ListViewItem.ListViewSubItem(lvi, d.LastAccessTime.ToShortDateString())
                 };
@@ -265,8 +260,7 @@ namespace XZPTool {
 
             foreach (var f in info.GetFiles()) {
                 var lvi = new ListViewItem(f.Name, 1);
-                ListViewItem.ListViewSubItem[] sub;
-                sub = new[]{
+                var sub = new[]{
                     new ListViewItem.ListViewSubItem(lvi, "File"),
                     new ListViewItem.ListViewSubItem(lvi, f.LastAccessTime.ToShortDateString())
                 };
@@ -1305,8 +1299,7 @@ namespace XZPTool {
             var directories = Directory.GetDirectories(nextDir);
             Array.Sort(directories);
             foreach (var dir in directories) {
-                nextDir = dir;
-                WriteResourceTable(nextDir, bw);
+                WriteResourceTable(dir, bw);
             }
         }
 
@@ -1369,8 +1362,7 @@ namespace XZPTool {
             var directories = Directory.GetDirectories(nextDir);
             Array.Sort(directories);
             foreach (var dir in directories) {
-                nextDir = dir;
-                WriteFilesToXuiz(nextDir, bw);
+                WriteFilesToXuiz(dir, bw);
             }
         }
 
