@@ -290,13 +290,7 @@ namespace XZPTool {
                 // first file that does not match shows a message and stops the rest.
                 var files = (string[])e.Data.GetData(DataFormats.FileDrop, false);
                 foreach (var item in files) {
-                    var br = new BinaryReader(File.Open(item, FileMode.Open, FileAccess.Read));
-                    int magic;
-                    try {
-                        magic = SwapInt32(br.ReadInt32());
-                    } finally {
-                        br.Close();
-                    }
+                    var magic = ReadMagic(item);
                     if (magic == 1481984346) {//Test for file type of Xuiz and open if success
                         FName = item; //open after drag and drop of file
                         InfoTab.SelectedTab = xzpTabPage;
@@ -365,13 +359,7 @@ namespace XZPTool {
 
                 // Only the first four bytes are read to test the magic before the file is accepted
                 // as the open package.
-                var br = new BinaryReader(File.Open(p, FileMode.Open, FileAccess.Read));
-                int magic;
-                try {
-                    magic = SwapInt32(br.ReadInt32());
-                } finally {
-                    br.Close();
-                }
+                var magic = ReadMagic(p);
                 if (magic == 1481984346) {//Test for file type of Xuiz and open if success
                     FName = p;
                     InfoTab.SelectedTab = xzpTabPage;
@@ -449,16 +437,9 @@ namespace XZPTool {
                     return;
                 }
 
-                var br = new BinaryReader(File.Open(FName, FileMode.Open, FileAccess.Read));
-
                 // The first four bytes are read as a little-endian int and then swapped, so the
                 // comparison is made against the magic in the file's big-endian order.
-                int magic;
-                try {
-                    magic = SwapInt32(br.ReadInt32());
-                } finally {
-                    br.Close();
-                }
+                var magic = ReadMagic(FName);
 
                 if (magic == 1481984346) { // Open the file
                     InfoTab.SelectedTab = xzpTabPage;
@@ -474,6 +455,19 @@ namespace XZPTool {
 
             } catch (Exception exception) {
                 MessageBox.Show(exception.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Reads a file's first four bytes as the big-endian magic. The reader is closed even when
+        /// the file is too short, so a refused file is not left open.
+        /// </summary>
+        private static int ReadMagic(string path) {
+            var br = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read));
+            try {
+                return SwapInt32(br.ReadInt32());
+            } finally {
+                br.Close();
             }
         }
 
